@@ -37,14 +37,10 @@ Object.Destroy(loader);
 Console.WriteLine("Plug-in unloaded.");
 Host.PrintSounds("After unloading");
 
-/// <summary>
-/// The game's side, as the example drives it; the tests drive the game the same way.
-/// </summary>
+// The game's side, as the example drives it; the tests drive the game the same way.
 public static class Host
 {
-    /// <summary>
-    /// Builds a portal as the game does: its view, a playing ambience, an inactive muted child, then the portal.
-    /// </summary>
+    // Built as the game does: its view, a playing ambience, an inactive muted child, then the portal.
     public static TeleportWorld SpawnPortal(string name, Vector3 position, AudioMixerGroup mixer)
     {
         var portal = new GameObject(name) { transform = { position = position } };

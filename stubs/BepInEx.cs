@@ -10,7 +10,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
     {
         public string GUID { get; } = GUID;
@@ -46,9 +45,7 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    /// <summary>
-    /// One plug-in's settings file, read as <c>key = value</c> lines under <c>[section]</c> headers.
-    /// </summary>
+    // One plug-in's settings file: key = value lines under [section] headers.
     public sealed class ConfigFile(string path)
     {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)
@@ -84,7 +81,6 @@ namespace BepInEx.Configuration
                 {
                     "",
                     $"## {configDescription?.Description}",
-                    $"# {configDescription?.AcceptableValues?.ToDescriptionString()}",
                     $"{key} = {Convert.ToString(defaultValue, CultureInfo.InvariantCulture)}",
                 });
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -108,15 +104,11 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-
-        public abstract string ToDescriptionString();
     }
 
     public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {
         public override object Clamp(object value) =>
             minValue.CompareTo(value) > 0 ? minValue : maxValue.CompareTo(value) < 0 ? maxValue : value;
-
-        public override string ToDescriptionString() => $"Acceptable value range: From {minValue} to {maxValue}";
     }
 }

@@ -16,9 +16,7 @@ public static class ZDOExtraData
     }
 }
 
-/// <summary>
-/// One networked world object, with its links to others.
-/// </summary>
+// One networked world object, with its links to others.
 public sealed class ZDO
 {
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> connections = new();
@@ -30,9 +28,7 @@ public sealed class ZDO
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => connections[type] = target;
 }
 
-/// <summary>
-/// One world session's objects; the newest session is the instance.
-/// </summary>
+// One world session's objects; the newest session is the instance.
 public sealed class ZDOMan
 {
     private readonly Dictionary<ZDOID, ZDO> zdos = new();
@@ -60,9 +56,7 @@ public sealed class ZNetView : MonoBehaviour
     public ZDO? GetZDO() => zdo;
 }
 
-/// <summary>
-/// A list of effect prefabs, named, that are spawned together.
-/// </summary>
+// Effect prefabs, by name, spawned together.
 public sealed class EffectList
 {
     public List<string> m_prefabNames = new();
@@ -84,9 +78,7 @@ public sealed class TeleportWorld : MonoBehaviour
 
     private void Awake() => nview = GetComponent<ZNetView>();
 
-    /// <summary>
-    /// The game calls this over and over; the connection effect plays when the target appears.
-    /// </summary>
+    // The game calls this over and over; the connection effect plays when the target appears.
     private void UpdatePortal()
     {
         var wasConnected = connected;
@@ -129,9 +121,7 @@ public sealed class Player : MonoBehaviour
         return true;
     }
 
-    /// <summary>
-    /// The game calls this every frame; a teleport under way ends here, at its destination.
-    /// </summary>
+    // The game calls this every frame; a teleport under way ends here, at its destination.
     private void UpdateTeleport()
     {
         if (!teleporting)

@@ -17,9 +17,7 @@ namespace UnityEngine
 
         public string name { get; set; } = "";
 
-        /// <summary>
-        /// As in Unity, a destroyed object tests false.
-        /// </summary>
+        // As in Unity, a destroyed object tests false.
         public static implicit operator bool(Object? obj) => obj is { destroyed: false };
 
         public static void Destroy(Object? obj)
@@ -68,9 +66,7 @@ namespace UnityEngine
 
         public void SetActive(bool value) => activeSelf = value;
 
-        /// <summary>
-        /// Adds the component and runs its Awake, as the engine does.
-        /// </summary>
+        // Runs the component's Awake, as the engine does.
         public T AddComponent<T>() where T : Component, new()
         {
             var component = new T { name = name, gameObject = this };
@@ -88,9 +84,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault()!;
 
-        /// <summary>
-        /// Calls the named method on each component that has it, as the engine's per-frame calls do.
-        /// </summary>
+        // Lets the host's part make the engine's per-frame calls, such as Update.
         public void SendMessage(string methodName)
         {
             foreach (var component in components.ToList())
@@ -168,18 +162,16 @@ namespace UnityEngine
 
         public AudioClip? clip { get; set; }
         public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
+        public bool playOnAwake { get; set; }
         public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
+        public float minDistance { get; set; }
+        public float maxDistance { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
+        public float dopplerLevel { get; set; }
         public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
 
-        /// <summary>
-        /// True from Play until its clip ends (a source without a clip goes on), while the source is alive and active.
-        /// </summary>
+        // From Play until its clip ends; a source without a clip goes on.
         public bool isPlaying => playing && this && gameObject.activeInHierarchy && (clip == null || Time.unscaledTime < startTime + clip.length);
 
         public void Play()
@@ -211,7 +203,6 @@ namespace UnityEngine
     {
         Logarithmic,
         Linear,
-        Custom,
     }
 
     public struct Vector3(float x, float y, float z)
@@ -243,9 +234,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        /// <summary>
-        /// True when the process was started with -batchmode, as a dedicated server is.
-        /// </summary>
+        // True when the process was started with -batchmode, as a dedicated server is.
         public static bool isBatchMode { get; } = Environment.GetCommandLineArgs().Contains("-batchmode");
     }
 
@@ -253,9 +242,7 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; private set; }
 
-        /// <summary>
-        /// The host's part advances the engine's clock; delayed destroys that fall due run then.
-        /// </summary>
+        // The host's part advances the engine's clock; delayed destroys that fall due run then.
         public static void Advance(float seconds)
         {
             unscaledTime += seconds;
