@@ -91,8 +91,8 @@ public sealed class PluginTests : IDisposable
         var traveller = Host.SpawnPlayer(new Vector3());
         var other = Host.SpawnPlayer(new Vector3());
 
-        var connected = Spawned(() => UpdatePortals(first)).Where(source => source.name != "TheSilentZox_ConnectionDing");
-        Assert.Equal(new[] { true, true }, connected.Select(source => source.mute));
+        // The two connection effects are muted; the chime that follows them is not.
+        Assert.Equal(new[] { true, true, false }, MutesOf(() => UpdatePortals(first)));
         Assert.Equal(new[] { true }, MutesOf(() => first.Teleport(traveller)));
         Assert.Equal(new[] { false }, MutesOf(() => other.TeleportTo(new Vector3())));
         Assert.Equal(new[] { false }, MutesOf(() => other.gameObject.SendMessage("UpdateTeleport")));
