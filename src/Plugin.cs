@@ -195,29 +195,29 @@ public sealed class Plugin : BaseUnityPlugin
 
         // An independent one-shot source gives predictable attenuation for a
         // short full-amplitude bell and keeps replacement audio state local.
-        var playerObject = new GameObject("TheSilentZox_ConnectionDing")
+        var chimeObject = new GameObject("TheSilentZox_ConnectionDing")
         {
             transform = { position = portal.transform.position }
         };
-        var player = playerObject.AddComponent<AudioSource>();
-        player.playOnAwake = false;
-        player.clip = chime;
-        player.volume = volume;
-        player.spatialBlend = 1f;
+        var chimeSource = chimeObject.AddComponent<AudioSource>();
+        chimeSource.playOnAwake = false;
+        chimeSource.clip = chime;
+        chimeSource.volume = volume;
+        chimeSource.spatialBlend = 1f;
         // The chime plays at full volume within 8 units and falls linearly to silence at 36.
-        player.minDistance = 8f;
-        player.maxDistance = 36f;
-        player.rolloffMode = AudioRolloffMode.Linear;
-        player.dopplerLevel = 0f;
+        chimeSource.minDistance = 8f;
+        chimeSource.maxDistance = 36f;
+        chimeSource.rolloffMode = AudioRolloffMode.Linear;
+        chimeSource.dopplerLevel = 0f;
         // Keep the chime on the same bus as the portal's spatial audio.
         var source = portal.GetComponentInChildren<AudioSource>(true);
         if (source)
         {
-            player.outputAudioMixerGroup = source.outputAudioMixerGroup;
+            chimeSource.outputAudioMixerGroup = source.outputAudioMixerGroup;
         }
-        player.Play();
+        chimeSource.Play();
         // The 0.25 second margin lets playback finish before the object is destroyed.
-        Destroy(playerObject, chime!.length + 0.25f);
+        Destroy(chimeObject, chime!.length + 0.25f);
     }
 
     // A short bell tone with two upper partials. It is generated at runtime
